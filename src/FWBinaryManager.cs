@@ -1,0 +1,433 @@
+using System.IO;
+using System.Threading;
+using UnityEngine;
+
+public class FWBinaryManager : MonoBehaviour
+{
+    public MessageBox messageBoxPrefab;
+    private MessageBox genericMessageBox;
+
+    private CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(); 
+
+    public enum UpdateState {
+      idle = 0,
+      initUpdateProccess,
+      waitingForAck_1,
+      sendBinary,
+      waitingForAck_2,
+      finishedFWUpdate,
+      waitingForAck_3,
+      gotErrors
+    }
+
+    [HideInInspector]
+    public static string firmwarePath = "";
+    public static string localFirmwareProduct = "";
+
+    [HideInInspector]
+    public static bool receivedAck = false;
+    public static bool receivedNak = false;
+
+    public static UpdateState updateState = UpdateState.idle;
+
+    public static bool firmwareMcuUpgradeMode = false;
+    public static bool firmwareEsp32UpgradeMode = false;
+    public static bool firmwareSatelliteUpgradeMode = false;
+
+    public static float percentage = 0.0f;
+
+    private int firmwareBinaryReadPtr;
+    private int firmwareBinaryRemainingBytes;
+    private int firmwareBinarySize;
+    private BinaryReader firmwareBinary;
+
+    private static FWBinaryManager _instance = null;
+
+    public static FWBinaryManager Instance
+    {
+        get { return _instance; }
+    }
+
+    void Awake()
+    {
+        if (_instance == null)
+        {
+            _instance = this;
+        }
+        else
+        {
+            Destroy(this);
+        }
+    }
+
+    private void Start()
+    {
+        genericMessageBox = Instantiate(messageBoxPrefab);
+        genericMessageBox.gameObject.transform.SetParent(transform.root, false);
+    }
+
+
+    private void Update()
+    {
+        if (FWUpdaterPanel.Instance.firmwareUpdateRequest && updateState == UpdateState.idle)
+        {
+            // Create a new thread
+           FWUpdaterPanel.Instance.firmwareUpdateRequest = false;
+           Thread opsthread = new Thread(() => FWUpdateOverUsbComm(cancellationTokenSource.Token));
+           opsthread.Start();
+        }
+    }
+
+    public static void FWUpdateOverUsbComm(CancellationToken token)
+    {
+        bool keepLooping = true;
+
+        long msElapsedTimeout_1 = 0;
+        long msElapsedTimeout_2 = 0;
+        int msTimeoutValue = 500; // 500ms timeout while waiting for ACK
+        byte nrOfReTries = 0;
+
+        Debug.Log("Starting Firmware update...");
+        updateState = UpdateState.initUpdateProccess;
+
+        while(keepLooping){
+            // Check if the thread needs to be canceled
+            if (token.IsCancellationRequested)
+            {
+                Debug.Log("Closing the application. End FW update process!!");
+                updateState = UpdateState.idle;
+            }
+
+            switch (updateState)
+            {
+                case UpdateState.idle:
+                    Debug.Log("Entered UpdateState.idle...");
+
+                    percentage = 0.0f;
+
+                    if (Instance.firmwareBinary != null)
+                    {
+                        Instance.firmwareBinary.Close();
+                        Instance.firmwareBinary = null;
+                    }
+
+                    USBManager.Instance.Close();
+
+                    keepLooping = false;
+
+                break;
+                case UpdateState.initUpdateProccess:
+                    Debug.Log("Entered initUpdateProccess...");
+                    if(Instance.openFirmwareBinary() == true){
+                        Debug.Log("UpdateState.initUpdateProccess: firmware file opened successfully!");
+
+                        CommManager.firmwareUpgradeMode = true;
+                        
+                        USBManager.Instance.flushFIFOs();
+
+                        if(Instance.setDeviceToUpdate() != true)
+                        {
+                            FWUpdaterPanel.statusText = "File name does not correspond to Constellation!";
+                            updateState = UpdateState.idle;
+                            break;
+                        }
+
+                        Instance.sendRequestCommand();                
+
+                        msElapsedTimeout_1 = System.Environment.TickCount;
+                        msElapsedTimeout_2 = 0;
+
+                        updateState = UpdateState.waitingForAck_1;
+                    }else{
+                        Debug.LogError("UpdateState.pingDevice: firmware file was not properly opened.");
+                        updateState = UpdateState.gotErrors;
+                    }
+                    Thread.Sleep(1000);
+
+                break;
+                case UpdateState.waitingForAck_1:
+                    // Serial port resume communication from here
+                    if (msElapsedTimeout_2 < msTimeoutValue)
+                    {
+                        msElapsedTimeout_2 = System.Environment.TickCount - msElapsedTimeout_1;
+
+                        if (Instance.getAckState() == true) {
+                            // We are connected => Start firmware update process!
+                            updateState = UpdateState.sendBinary;
+                        }
+                        else if( (Instance.getNakState() == true) || (nrOfReTries >= 3) ){
+                            // We didn't get an Acknowledge, report error and return
+                            updateState = UpdateState.gotErrors;
+                        }
+                    } else
+                    {
+                        nrOfReTries++;
+                        updateState = UpdateState.initUpdateProccess;
+                    }
+                    
+                break;
+                case UpdateState.sendBinary:
+                    Instance.sendFWBinary();
+
+                    msElapsedTimeout_1 = System.Environment.TickCount;
+                    msElapsedTimeout_2 = 0;
+
+                    updateState = UpdateState.waitingForAck_2;
+
+                break;
+                case UpdateState.waitingForAck_2:
+                    msElapsedTimeout_2 = System.Environment.TickCount - msElapsedTimeout_1;
+
+                    if(Instance.getAckState() == true)
+                    {
+                        percentage = (((float)Instance.firmwareBinarySize - (float)Instance.firmwareBinaryRemainingBytes)/(float)Instance.firmwareBinarySize)*100;
+                        
+                        FWUpdaterPanel.statusText = "Please wait while firmware is upgraded... " + percentage.ToString("0") + "%";
+
+                        if(Instance.firmwareBinaryRemainingBytes > 0){
+                            updateState = UpdateState.sendBinary;
+                        }else{
+                            updateState = UpdateState.finishedFWUpdate;
+                        }
+                    }else if( (Instance.getNakState() == true) || (msElapsedTimeout_2 > msTimeoutValue) )
+                    {
+                        // We didn't get an Acknowledge, report error and return
+                        updateState = UpdateState.gotErrors;
+                    }
+                break;
+                case UpdateState.finishedFWUpdate:
+                    Debug.Log("Entered finishedFWUpdate...");
+
+                    Instance.sendResetCmd();
+
+                    // Start the timeout counter
+                    msElapsedTimeout_1 = System.Environment.TickCount;
+                    msElapsedTimeout_2 = 0;
+
+                    updateState = UpdateState.waitingForAck_3;
+                break;
+                case UpdateState.waitingForAck_3:
+                    msElapsedTimeout_2 = System.Environment.TickCount - msElapsedTimeout_1;
+
+                    if(Instance.getAckState() == true){
+                        FWUpdaterPanel.statusText = "Firmware was updated successfully!";
+                        updateState = UpdateState.idle;
+                    }else if( (Instance.getNakState() == true) || (msElapsedTimeout_2 > msTimeoutValue) ){
+                        // We didn't get an Acknowledge, report error and return
+                        updateState = UpdateState.gotErrors;
+                    }
+                break;
+            }
+            // If FW update got errors, then Reset
+            if(updateState == UpdateState.gotErrors){
+                FWUpdaterPanel.statusText = "There was an error while upgrading the firmware binary!";
+                updateState = UpdateState.idle;
+            }
+
+            if (updateState != UpdateState.idle)
+            {
+                try
+                {
+                    if (USBManager.Instance.receiveUSBData() == -1)
+                    {
+                        updateState = UpdateState.idle;
+                        FWUpdaterPanel.statusText = "USB connection error!";
+                        Debug.LogError("USB connection error!");
+                    }
+                }
+                catch (System.TimeoutException exc)
+                {
+                    Debug.Log("System.TimeoutException in serial.ReadLine - " + Time.unscaledTime);
+                }
+                catch (System.Exception exc)
+                {
+                    Debug.Log("receiveUSBData(): USB exception caught!");
+                    Debug.LogWarning("Exception: " + exc.Message + " StackTrace: " + exc.StackTrace);
+                }
+
+            }
+
+        }
+        
+        Debug.Log("Finished FW thread!");
+    }
+
+    bool setDeviceToUpdate(){
+        firmwareMcuUpgradeMode = false;
+        firmwareEsp32UpgradeMode = false;
+        firmwareSatelliteUpgradeMode = false;
+
+        if(localFirmwareProduct.StartsWith("constellation_esp32"))
+        {
+            Debug.Log("Set ESP32 update mode");
+            firmwareEsp32UpgradeMode = true;
+            return true;
+        }else
+        if(localFirmwareProduct.StartsWith("constellation_mcu"))
+        {
+            Debug.Log("Set MCU update mode");
+            firmwareMcuUpgradeMode = true;
+            return true;
+        }else
+        if(localFirmwareProduct.StartsWith("constellation_sat"))
+        {
+            Debug.Log("Set Satellite update mode");
+            firmwareSatelliteUpgradeMode = true;
+            return true;
+        }
+
+        return false;
+    }
+
+    byte getUpdatedRequestCommand(){
+        if(firmwareEsp32UpgradeMode){
+            return 0x15;
+        }else if(firmwareMcuUpgradeMode){
+            return 0x18;
+        }else{
+            return 0x12;
+        }
+    }
+
+    byte getFirmwareCommandToUpdate(){
+        if(firmwareEsp32UpgradeMode){
+            return 0x16;
+        }else if(firmwareMcuUpgradeMode){
+            return 0x19;
+        }else{
+            return 0x13;
+        }
+    }
+
+    byte getFinishedFWUpdateCommand(){
+        if(firmwareEsp32UpgradeMode){
+            return 0x17;
+        }else if(firmwareMcuUpgradeMode){
+            return 0x1A;
+        }else{
+            return 0x14;
+        }
+    }
+
+    bool openFirmwareBinary(){
+
+        // If the firmware file was already read, then do not re-open and read the whole binary.
+        if(firmwareBinary != null){
+            Debug.Log("The binary file was previously opened and read.");
+            return true;
+        }
+
+        try{
+            
+            if(!string.IsNullOrEmpty(firmwarePath)){
+                Debug.Log("openFirmwareBinary() >> firmwarePath: " + firmwarePath);
+                Instance.firmwareBinary = new BinaryReader(File.OpenRead(firmwarePath)); 
+                if (Instance.firmwareBinary == null){ 
+                    return false;
+                } else {
+                    Instance.firmwareBinaryReadPtr = 0;
+                    Instance.firmwareBinaryRemainingBytes = 0;
+                    return true; 
+                }
+            }
+
+        }catch(System.Exception exc){
+            Debug.LogError("Exception @ openFirmwareBinary(): " + exc.Message);
+        }
+
+        return false;
+    }
+
+    private void SendFullFWPacket(){
+        byte[] messageToUpdate = new byte[60];
+        messageToUpdate[0] = getFirmwareCommandToUpdate();
+        for (int i = 1; i < 60; i++)
+        {
+            byte data = firmwareBinary.ReadByte();
+            messageToUpdate[i] = data;
+            firmwareBinaryReadPtr++;
+            firmwareBinaryRemainingBytes--;
+        }
+
+        USBManager.Instance.sendDataToHardware(messageToUpdate);
+    }
+
+    private void SendRemainingFWPacket(){
+        int sizeMessageToUpdate = (firmwareBinaryRemainingBytes + 1); // 1 byte for the command followed by the remaining bytes
+        byte[] messageToUpdate = new byte[sizeMessageToUpdate];
+        messageToUpdate[0] = getFirmwareCommandToUpdate();
+        for (int i = 1; i < sizeMessageToUpdate; i++)
+        {
+            byte data = firmwareBinary.ReadByte();
+            messageToUpdate[i] = data;
+            firmwareBinaryReadPtr++;
+        }
+
+        firmwareBinaryRemainingBytes= 0;
+
+        USBManager.Instance.sendDataToHardware(messageToUpdate);
+    }
+
+    public void sendFWBinary()
+    {
+        if(firmwareBinaryReadPtr == 0){
+            firmwareBinaryRemainingBytes = (int)firmwareBinary.BaseStream.Length;
+        }
+        if (firmwareBinaryRemainingBytes >= 59)
+        {
+            SendFullFWPacket();
+        }
+        else
+        {
+            SendRemainingFWPacket();
+        }
+    }
+
+    //*****************************     REQUEST COMAND    **************************
+    void sendRequestCommand(){
+        byte comm = getUpdatedRequestCommand();
+        firmwareBinarySize = (int)(firmwareBinary.BaseStream.Length);
+        byte[] messageToUpdate = new byte[5];
+        messageToUpdate[0] = comm;
+        messageToUpdate[1] = (byte)((firmwareBinarySize >> 24) & 0xFF);
+        messageToUpdate[2] = (byte)((firmwareBinarySize >> 16) & 0xFF);
+        messageToUpdate[3] = (byte)((firmwareBinarySize >> 8) & 0xFF);
+        messageToUpdate[4] = (byte)((firmwareBinarySize >> 0) & 0xFF);
+
+        USBManager.Instance.sendDataToHardware(messageToUpdate);
+    }
+
+    void sendResetCmd(){
+        byte[] messageToUpdate = new byte[1];
+        messageToUpdate[0] = getFinishedFWUpdateCommand();
+
+        USBManager.Instance.sendDataToHardware(messageToUpdate);
+    }
+
+    private bool getAckState()
+    {
+        if (receivedAck == true)
+        {
+            receivedAck = false;
+            return true;
+        }
+        else return false;
+    }
+
+    private bool getNakState()
+    {
+        if (receivedNak == true)
+        {
+            Debug.Log("getNakState() WARNING!!! receivedNak = true!");
+            receivedNak = false;
+            return true;
+        }
+        else return false;
+    }
+
+    void OnDestroy()
+    {
+        cancellationTokenSource?.Cancel();
+        cancellationTokenSource?.Dispose();
+    }
+}
