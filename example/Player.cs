@@ -114,19 +114,7 @@ public static class Player
         Add<USBManager>("USBManager").statusTextComponent = Add<Text>("USB/Status");
         Add<CommManager>("CommManager");
 
-        // A prefab: inactive until MessageBox.Show.
-        MessageBox box = Add<MessageBox>("MessageBox");
-        box.messageToShow = Child<Text>(box, "MessageBox/Message");
-        box.rightButton = Child<Button>(box, "MessageBox/Right");
-        box.leftButton = Child<Button>(box, "MessageBox/Left");
-        box.centerButton = Child<Button>(box, "MessageBox/Center");
-        foreach (Button boxButton in new[] { box.rightButton, box.leftButton, box.centerButton })
-        {
-            Child<Text>(boxButton, boxButton.gameObject.name + "/Label");
-        }
-        box.background = Child<Image>(box, "MessageBox/Background");
-        box.gameObject.SetActive(false);
-        Add<FWBinaryManager>("FWBinaryManager").messageBoxPrefab = box;
+        Add<FWBinaryManager>("FWBinaryManager").messageBoxPrefab = NewMessageBox();
 
         FWUpdaterPanel firmware = Add<FWUpdaterPanel>("FWUpdaterPanel");
         firmware.loadFileButton = NewButton("Firmware/LoadFile");
@@ -163,6 +151,23 @@ public static class Player
         header.HelpDropdown = NewDropdown("Header/Help");
         header.bluetoothStatusImage = Add<Image>("Header/BluetoothStatus");
         header.HWConnectionStatusLabel = Add<Text>("Header/ConnectionStatus");
+    }
+
+    // A prefab: inactive until MessageBox.Show.
+    public static MessageBox NewMessageBox()
+    {
+        MessageBox box = Add<MessageBox>("MessageBox");
+        box.messageToShow = Child<Text>(box, "MessageBox/Message");
+        box.rightButton = Child<Button>(box, "MessageBox/Right");
+        box.leftButton = Child<Button>(box, "MessageBox/Left");
+        box.centerButton = Child<Button>(box, "MessageBox/Center");
+        foreach (Button boxButton in new[] { box.rightButton, box.leftButton, box.centerButton })
+        {
+            Child<Text>(boxButton, boxButton.gameObject.name + "/Label");
+        }
+        box.background = Child<Image>(box, "MessageBox/Background");
+        box.gameObject.SetActive(false);
+        return box;
     }
 
     static T Add<T>(string name) where T : Component
