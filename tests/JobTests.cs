@@ -81,6 +81,7 @@ public sealed class Rig : IDisposable
     // A click; answer is the line typed into the dialog that it opens.
     public static void Click(string button, string answer = null)
     {
+        Assert.True(Player.buttons[button].interactable, button + " is not interactable");
         Console.SetIn(new StringReader(answer + "\n"));
         Assert.True(Player.Command("click " + button));
     }
@@ -191,6 +192,7 @@ public class JobTests
         }
         Assert.False(File.Exists(rig.OnUnit("samples", "notes.txt")));
 
+        Rig.Ready();
         string tooLong = Path.Combine(folder, "long.wav");
         File.WriteAllBytes(tooLong, new byte[(1 << 20) + 1]);
         Rig.Click("Samples/SelectFiles", tooLong);
@@ -273,6 +275,7 @@ public class JobTests
         }
 
         File.Delete(rig.OnUnit("presets", "user", "slots.json"));
+        Rig.Ready();
         Rig.Click("Presets/Read");
         Rig.RunUntil(() => PresetsPanel.statusText == "There was an error while reading the presets!");
     }
