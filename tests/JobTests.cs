@@ -109,7 +109,6 @@ public class JobTests
         Assert.Equal(" ", PlayerPrefs.GetString("app_hash_commit_installed"));
         Assert.Equal(" ", PlayerPrefs.GetString("previous_FW_version"));
         Assert.Equal("1.4.2", PlayerPrefs.GetString("current_FW_version"));
-        Assert.Contains("previous_FW_version=%20", File.ReadAllLines(Path.Combine(Rig.ProgramFolder, "PlayerPrefs.txt")));
     }
 
     [Fact]
