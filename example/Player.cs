@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
@@ -90,7 +91,7 @@ public static class Player
                 return true;
             }
             dropdown.value = index;
-            Console.WriteLine(words[1] + ": " + dropdown.options[dropdown.value]);
+            Console.WriteLine(words[1] + ": " + dropdown.options.ElementAtOrDefault(dropdown.value));
         }
         else if (words.Length == 1 && words[0] == "quit")
         {
