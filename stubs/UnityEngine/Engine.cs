@@ -187,12 +187,13 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? ((Component)(Object)original).owner;
             Dictionary<Object, Object> copies = new Dictionary<Object, Object>();
             Copy(source, source.name + "(Clone)", copies);
-            List<Component> added = copies.Values.OfType<Component>().Where(c => !(c is Transform)).ToList();
+            List<Component> added = new List<Component>();
             foreach (KeyValuePair<Object, Object> pair in copies)
             {
                 if (pair.Key is Component component && !(component is Transform))
                 {
                     CopyFields(component, (Component)pair.Value, copies);
+                    added.Add((Component)pair.Value);
                 }
             }
             added.ForEach(c => Send(c, "Awake"));

@@ -118,11 +118,7 @@ namespace UnityEngine
             Component found = components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
             foreach (Transform child in transform)
             {
-                if (found != null)
-                {
-                    break;
-                }
-                found = child.owner.GetComponentInChildren(type);
+                found = found ?? child.owner.GetComponentInChildren(type);
             }
             return found;
         }
