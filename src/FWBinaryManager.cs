@@ -73,6 +73,7 @@ public class FWBinaryManager : MonoBehaviour
         {
             // Create a new thread
            FWUpdaterPanel.Instance.firmwareUpdateRequest = false;
+           updateState = UpdateState.initUpdateProccess;
            Thread opsthread = new Thread(() => FWUpdateOverUsbComm(cancellationTokenSource.Token));
            opsthread.Start();
         }

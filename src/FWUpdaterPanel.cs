@@ -89,7 +89,7 @@ public class FWUpdaterPanel : MonoBehaviour
         /* if "X" buttton is pressed filePath would be null!*/
         if(filePath != null && filePath != "")
         {
-            string[] words = filePath.Split(new string[] {"/"}, StringSplitOptions.None);
+            string[] words = filePath.Split(new string[] {"/", "\\"}, StringSplitOptions.None);
             FWBinaryManager.localFirmwareProduct = words[words.Length-1];
 
             try

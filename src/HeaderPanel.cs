@@ -115,7 +115,7 @@ public class HeaderPanel : MonoBehaviour
 
     }
 
-    private void Destroy()
+    private void OnDestroy()
     {
         SiteFileDropdown.onValueChanged.RemoveAllListeners();
         ToolsDropdown.onValueChanged.RemoveAllListeners();

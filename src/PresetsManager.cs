@@ -86,6 +86,7 @@ public class PresetsManager : MonoBehaviour
         if (PresetsPanel.Instance.filesUploadRequest && (fileUploadState == FileUploadState.idle))
         {
             PresetsPanel.Instance.filesUploadRequest = false;
+            fileUploadState = FileUploadState.initUploadProccess;
             fileSystemPartition = PresetsPanel.Instance.fileSystemPartition;
             new Thread(() => presetsFilesUpload(cancellationTokenSource.Token)).Start();
         }
@@ -93,6 +94,7 @@ public class PresetsManager : MonoBehaviour
         if (PresetsPanel.Instance.eraseFilesRequest && (fileUploadState == FileUploadState.idle))
         {
             PresetsPanel.Instance.eraseFilesRequest = false;
+            fileUploadState = FileUploadState.initUploadProccess;
             fileSystemPartition = PresetsPanel.Instance.fileSystemPartition;
             new Thread(() => presetsFilesErase(cancellationTokenSource.Token)).Start();
         }
@@ -100,6 +102,7 @@ public class PresetsManager : MonoBehaviour
         if (PresetsPanel.Instance.readFilesRequest && (fileUploadState == FileUploadState.idle))
         {
             PresetsPanel.Instance.readFilesRequest = false;
+            fileUploadState = FileUploadState.initUploadProccess;
             fileSystemPartition = 1;
             new Thread(() => presetsFilesRead(cancellationTokenSource.Token)).Start();
         }
@@ -418,6 +421,7 @@ public class PresetsManager : MonoBehaviour
                             if (getAckState())
                             {
                                 fileUploadState = FileUploadState.sendFile;
+                                errorCounter = 0;
                             }
                             else if (getNakState() || (errorCounter >= 3))
                             {
@@ -449,7 +453,7 @@ public class PresetsManager : MonoBehaviour
                         deltaTimeMs = Environment.TickCount - startTimeMs;
                         if (getAckState())
                         {
-                            percentage = (((float)(fileSize - presetFileRemainingBytes) / fileSize) *100);
+                            percentage = fileSize == 0 ? 100 : (((float)(fileSize - presetFileRemainingBytes) / fileSize) *100);
                             PresetsPanel.statusText = "Please wait while file is uploaded... " + percentage.ToString("0") + "%";
                             if (presetFileRemainingBytes > 0)
                             {
@@ -521,6 +525,7 @@ public class PresetsManager : MonoBehaviour
             if (!string.IsNullOrEmpty(fileSourcePath))
             {
                 Debug.Log("File: " + fileSourcePath);
+                fileToSend?.Close();
                 fileToSend = File.OpenRead(fileSourcePath);                
                 if(fileToSend == null)
                 {
@@ -597,7 +602,7 @@ public class PresetsManager : MonoBehaviour
     private void sendPresetFileRequestCommand()
     {
         fileSize = (int)fileToSend.Length;
-        string[] tmpPathArr = fileToSend.Name.Split(new string[] { "/" }, StringSplitOptions.None);
+        string[] tmpPathArr = fileToSend.Name.Split(new string[] { "/", "\\" }, StringSplitOptions.None);
         byte[] tmpNameInBytes = Encoding.ASCII.GetBytes(tmpPathArr[tmpPathArr.Length - 1]);
         byte[] dataTx = new byte[64]; 
         dataTx[0] = 0x5A;
@@ -709,12 +714,21 @@ public class PresetsManager : MonoBehaviour
         
         string json = File.ReadAllText(jsonFilePath);
 
-        JArray slotsArray = JArray.Parse(json);
+        JArray slotsArray;
+        try
+        {
+            slotsArray = JArray.Parse(json);
+        }
+        catch (JsonException ex)
+        {
+            Debug.LogError(jsonFilePath + " is not a list of slots: " + ex.Message);
+            return uniqueFiles;
+        }
 
         // extract file names and store them in the list
         foreach (var bank in slotsArray)
         {
-            if (((JObject)bank).TryGetValue("file", out JToken fileToken))
+            if (bank is JObject slot && slot.TryGetValue("file", out JToken fileToken))
             {
                 var fileName = fileToken.ToString();
                 if (!string.IsNullOrEmpty(fileName))

@@ -103,12 +103,13 @@ public class PresetsPanel : MonoBehaviour
         }
 
         PresetsManager.numberFilesToSend = 0;
+        UploadButton.interactable = false;
 
         foreach (string file in filesPath)
         {
             Debug.Log("Selected files: " + file);
 
-            string[] tmpPathArr = file.Split(new string[] { "/" }, StringSplitOptions.None);
+            string[] tmpPathArr = file.Split(new string[] { "/", "\\" }, StringSplitOptions.None);
             GameObject listItem = Instantiate(sampleNameTemplate);
             listItem.transform.SetParent(scrollViewContent.transform);
             (listItem.GetComponentInChildren(typeof(Text)) as Text).text = tmpPathArr[tmpPathArr.Length - 1];

@@ -27,7 +27,8 @@ public class SamplesManager : MonoBehaviour
     private Thread fileUploadThread;
     /// <summary>
     /// Shared between the main thread and the worker: the main thread only starts a worker while
-    /// this is idle, and the worker drives it and leaves it idle when it exits.
+    /// this is idle and takes it out of idle as it does, and the worker drives it and leaves it idle
+    /// when it exits.
     /// </summary>
     public static FileUploadState fileUploadState = FileUploadState.idle;
     /// <summary>
@@ -113,12 +114,14 @@ public class SamplesManager : MonoBehaviour
             // Clearing the flag first keeps a later frame from starting a second upload for the
             // same request.
             SamplesPanel.Instance.filesUploadRequest = false;
+            fileUploadState = FileUploadState.initUploadProccess;
             Thread fileUploadThread = new Thread(() => sampleFilesUpload(cancellationTokenSource.Token));
             fileUploadThread.Start();
         }
         else if (SamplesPanel.Instance.eraseSamplesRequest && fileUploadState == FileUploadState.idle)
         {
             SamplesPanel.Instance.eraseSamplesRequest = false;
+            fileUploadState = FileUploadState.initUploadProccess;
             Thread fileUploadThread = new Thread(() => eraseSamples(cancellationTokenSource.Token));
             fileUploadThread.Start();
         }
@@ -265,7 +268,7 @@ public class SamplesManager : MonoBehaviour
         int time1 = 0;
         int time2 = 0;
         int timeout = 1000;
-        // attempt is not reset for each file, so request timeouts add up over the whole batch.
+        // attempt is reset when a request is acked, so request timeouts count for each file alone.
         byte attempt = 0;
 
         fileUploadState = FileUploadState.initUploadProccess;
@@ -340,6 +343,7 @@ public class SamplesManager : MonoBehaviour
                             if (getAckState())
                             {
                                 fileUploadState = FileUploadState.sendFile;
+                                attempt = 0;
                             }
                             else if (getNakState() || attempt >= 3)
                             {
@@ -372,7 +376,7 @@ public class SamplesManager : MonoBehaviour
                         {
                             // Example: a 130-byte file has 71 bytes left after its first 59-byte
                             // packet, so (130-71)/130*100 is about 45.4 and the text shows 45%.
-                            percentage = ((float)(fileSize - sampleFileRemainingBytes) / (float)fileSize) * 100;
+                            percentage = fileSize == 0 ? 100 : ((float)(fileSize - sampleFileRemainingBytes) / (float)fileSize) * 100;
                             SamplesPanel.statusText = "Please wait while file is uploaded... " + percentage.ToString("0") + "%";
 
                             if (sampleFileRemainingBytes > 0)
@@ -442,6 +446,7 @@ public class SamplesManager : MonoBehaviour
                 // EndsWith with a single string argument is case-sensitive, so a name ending in
                 // .BIN is not treated as a .bin file.
                 fileIsFactoryFs = filePath.EndsWith(".bin") ? true : false;
+                fileToSend?.Close();
                 fileToSend = File.OpenRead(filePath);
                 if (fileToSend == null)
                 {
@@ -532,8 +537,8 @@ public class SamplesManager : MonoBehaviour
     private void sendFileRequestCommand(bool isFactoryFs)
     {
         fileSize = (int)fileToSend.Length;
-        // Only text after the last '/' is kept, so a path that uses backslashes keeps its folders.
-        string[] fileName = fileToSend.Name.Split(new string[] { "/" }, StringSplitOptions.None);
+        // Only text after the last '/' or '\' is kept.
+        string[] fileName = fileToSend.Name.Split(new string[] { "/", "\\" }, StringSplitOptions.None);
         // Encoding.ASCII turns each non-ASCII character into '?'.
         byte[] fileNameBuffer = System.Text.Encoding.ASCII.GetBytes(fileName[fileName.Length - 1]);
 
@@ -543,7 +548,7 @@ public class SamplesManager : MonoBehaviour
         packetBuffer[2] = (byte)((fileSize >> 16) & 0xFF);
         packetBuffer[3] = (byte)((fileSize >> 8) & 0xFF);
         packetBuffer[4] = (byte)(fileSize & 0xFF);
-        packetBuffer[5] = (byte)(fileNameBuffer.Length & 0xFF); // Length of filename in the buffer                        
+        packetBuffer[5] = (byte)(Math.Min(fileNameBuffer.Length, 58) & 0xFF); // Length of filename in the buffer                        
 
         for (int i = 0; i < 58; i++)
         {

@@ -93,10 +93,11 @@ public class SamplesPanel : MonoBehaviour {
         }
 
         SamplesManager.numberFilesToSend = 0;
+        uploadButton.interactable = false;
 
         foreach (string file in filesPath)
         {
-            string[] tmpPathArr = file.Split(new string[] { "/" }, StringSplitOptions.None);
+            string[] tmpPathArr = file.Split(new string[] { "/", "\\" }, StringSplitOptions.None);
             GameObject listItem = Instantiate(sampleNameTemplate);
             listItem.transform.SetParent(scrollViewContent.transform);
             (listItem.GetComponentInChildren(typeof(Text)) as Text).text = tmpPathArr[tmpPathArr.Length - 1];

@@ -76,6 +76,7 @@ public class USBManager : MonoBehaviour {
 		// Look for a serial port whose name contains "Constellation"
 		string[] portNames = System.IO.Ports.SerialPort.GetPortNames();
 		uint numOfPorts = (uint)portNames.Length;
+		_usbDeviceDetected = false;
 		for (uint i = 0; i < numOfPorts; i++) {
 			if (portNames[i].Contains("Constellation")) {
 				_usbDeviceDetected = true;

@@ -248,7 +248,7 @@ public class CommManager : MonoBehaviour
                     // Bytes 1 to 4 form a big-endian byte count: 00 01 00 00 gives 65536, which is
                     // logged as 64 kB.
                     int available = data[1] << 24 | data[2] << 16 | data[3] << 8 | data[4];
-                    float available_kB = available / 1024;
+                    float available_kB = available / 1024f;
                     Debug.Log("FS memory: " + available_kB.ToString() + " kB");
                     SamplesManager.receivedAck = true;
                 }

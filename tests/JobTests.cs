@@ -148,6 +148,7 @@ public class JobTests
     [InlineData(StaticVars.MCU_FILE_NAME, "mcu")]
     [InlineData(StaticVars.ESP32_FILE_NAME, "esp32")]
     [InlineData(StaticVars.SATELLITE_FILE_NAME, "satellite")]
+    [InlineData(@"C:\Firmware\" + StaticVars.MCU_FILE_NAME, "mcu")]
     public void FirmwareUpdateSendsTheImageToTheChipThatItsNameNames(string prefix, string chip)
     {
         string image = Path.Combine(Rig.NewFolder(), prefix + "_2.0.1.bin");
@@ -190,6 +191,19 @@ public class JobTests
             Assert.Equal(File.ReadAllBytes(Path.Combine(folder, name)), File.ReadAllBytes(rig.OnUnit("samples", name)));
         }
         Assert.False(File.Exists(rig.OnUnit("samples", "notes.txt")));
+
+        // A desktop path's folders are not sent, and a name is cut to the request's 58 bytes.
+        Rig.Ready();
+        string desktopPath = Path.Combine(folder, @"C:\Samples\snare.wav");
+        string longName = Path.Combine(folder, new string('x', 60) + ".wav");
+        File.WriteAllBytes(desktopPath, Rig.Bytes(70));
+        File.WriteAllBytes(longName, Rig.Bytes(60));
+        Rig.Click("Samples/SelectFiles", desktopPath + ";" + longName);
+        SamplesPanel.statusText = "";
+        Rig.Click("Samples/Upload");
+        Rig.RunUntil(() => SamplesPanel.statusText == "Files uploaded successfully!");
+        Assert.Equal(Rig.Bytes(70), File.ReadAllBytes(rig.OnUnit("samples", "snare.wav")));
+        Assert.Equal(Rig.Bytes(60), File.ReadAllBytes(rig.OnUnit("samples", new string('x', 58))));
 
         Rig.Ready();
         string tooLong = Path.Combine(folder, "long.wav");

@@ -224,6 +224,11 @@ public class Unit
                 break;
             case 27:
             case 103:
+                if (m[5] > m.Length - 6)
+                {
+                    Reply(command, "a name of " + m[5] + " bytes does not fit in the request", 38);
+                    break;
+                }
                 Begin(BigEndian(m, 1), Encoding.ASCII.GetString(m, 6, m[5]));
                 if (expected > Free())
                 {
