@@ -277,9 +277,15 @@ public class CommManager : MonoBehaviour
                     //size - 1 to exclude the cmd byte
                     byte[] tmpData = data.GetRange(1, size - 1).ToArray();
 
-                    PresetsManager.Instance.saveReceivedFile(tmpData, tmpData.Length);
-                    // The ack is set only after saving returns; if saving throws, no ack is set.
-                    PresetsManager.receivedAck = true;
+                    // The ack is set only when the file was saved; a file that could not be saved is a nak.
+                    if (PresetsManager.Instance.saveReceivedFile(tmpData, tmpData.Length))
+                    {
+                        PresetsManager.receivedAck = true;
+                    }
+                    else
+                    {
+                        PresetsManager.receivedNak = true;
+                    }
                 }
                 break;
 

@@ -291,6 +291,23 @@ public class JobTests
         Rig.Ready();
         Rig.Click("Presets/Read");
         Rig.RunUntil(() => PresetsPanel.statusText == "There was an error while reading the presets!");
+
+        // A file that can't be saved beside the program is an error, not a success.
+        File.WriteAllText(rig.OnUnit("presets", "user", "slots.json"), onUnit["slots.json"]);
+        string inTheWay = Path.Combine(Rig.ProgramFolder, "b.json");
+        File.Delete(inTheWay);
+        Directory.CreateDirectory(inTheWay);
+        try
+        {
+            Rig.Ready();
+            PresetsPanel.statusText = "";
+            Rig.Click("Presets/Read");
+            Rig.RunUntil(() => PresetsPanel.statusText == "There was an error while reading the presets!");
+        }
+        finally
+        {
+            Directory.Delete(inTheWay);
+        }
     }
 
     [Fact]
