@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 public class USBManager : MonoBehaviour {
 	private int _rxDataLength = -1;
-	private enum commScapeChars {
+	private enum commEscapeChars {
 		startByte = 0x3C,
 		endByte = 0x3E,
 		escByte = 0x7F
@@ -74,10 +74,9 @@ public class USBManager : MonoBehaviour {
 
 	public void lookForHardware() {
 		// Look for a serial port whose name contains "Constellation"
-		string[] portNames = System.IO.Ports.SerialPort.GetPortNames();
-		uint numOfPorts = (uint)portNames.Length;
+		string[] portNames = SerialPort.GetPortNames();
 		_usbDeviceDetected = false;
-		for (uint i = 0; i < numOfPorts; i++) {
+		for (int i = 0; i < portNames.Length; i++) {
 			if (portNames[i].Contains("Constellation")) {
 				_usbDeviceDetected = true;
 				usbDevicePort = portNames[i];
@@ -163,9 +162,9 @@ public class USBManager : MonoBehaviour {
             if (USBPort.IsOpen == true)
             {
                 // Process incoming data
-                if (USBPort.BytesToRead >= 64)
+                if (USBPort.BytesToRead >= StaticVars.USB_DATA_BUFFER_SIZE)
                 {
-                    processRxData(64);
+                    processRxData(StaticVars.USB_DATA_BUFFER_SIZE);
                 }
                 return 0;
             }
@@ -214,11 +213,11 @@ public class USBManager : MonoBehaviour {
 						
 				if (_rxInProgress && !_previousWasESC)
 				{
-					if (byteReceived == (byte)commScapeChars.escByte)
+					if (byteReceived == (byte)commEscapeChars.escByte)
 					{
 						_previousWasESC = true;
 					} 
-					else if (byteReceived == (byte)commScapeChars.endByte)
+					else if (byteReceived == (byte)commEscapeChars.endByte)
 					{
 						_rxInProgress = false;
 						_rxSuccessful = true;
@@ -238,7 +237,7 @@ public class USBManager : MonoBehaviour {
 					_rxDataLength++;
 					_previousWasESC = false;
 				
-				} else if (!_rxInProgress && byteReceived == (byte)commScapeChars.startByte)
+				} else if (!_rxInProgress && byteReceived == (byte)commEscapeChars.startByte)
 				{
 					_rxInProgress = true;
 					_previousWasESC = false;
@@ -255,9 +254,8 @@ public class USBManager : MonoBehaviour {
 			{
 
 				// Verify checksum. The last byte of the frame is the checksum sent by the PC
-				int i = 0;
 				byte checksum = 0;
-				for (i = 0; i < (_rxDataLength-1); i++) {
+				for (int i = 0; i < (_rxDataLength-1); i++) {
 					checksum += _rxUSB[i];
 				}
 
@@ -282,28 +280,26 @@ public class USBManager : MonoBehaviour {
 		newMessageSize = 0;
 		outDataSize = 0;
 		outData = new byte[size];
-		if (size != 64) {
+		if (size != StaticVars.USB_DATA_BUFFER_SIZE) {
 			Debug.LogWarning("Link layer: Wrong packet size");
 			return -1;
 		}
 
-		byte sequenceNumber = data[0];
-
-		for (int i = 0; i < 4; i++) {
-			newMessageSize = newMessageSize | ((int)data[1+i] << i*8);
+		for (int i = 0; i < StaticVars.LINK_LAYER_MESSAGE_SIZE_BYTES; i++) {
+			newMessageSize = newMessageSize | (data[StaticVars.LINK_LAYER_MESSAGE_SIZE_INDEX+i] << i*8);
 		}
 
-		outDataSize = (int)data[5];
+		outDataSize = data[StaticVars.LINK_LAYER_FRAGMENT_SIZE_INDEX];
 
-		if (outDataSize > 57 || (newMessageSize != 0 && newMessageSize < outDataSize)) {
+		if (outDataSize > StaticVars.LINK_LAYER_MAX_PAYLOAD_SIZE || (newMessageSize != 0 && newMessageSize < outDataSize)) {
 			Debug.LogWarning("Link layer: Wrong message size");
 			return -2;
 		}
 
-		byte dataChecksum = data[outDataSize+6];
+		byte dataChecksum = data[outDataSize+StaticVars.LINK_LAYER_HEADER_LENGTH];
 
 		byte calcChecksum = 0;
-		for (int i = 0; i < (outDataSize + 6); i++) {
+		for (int i = 0; i < (outDataSize + StaticVars.LINK_LAYER_HEADER_LENGTH); i++) {
 			calcChecksum += data[i];
 		}
 
@@ -312,7 +308,7 @@ public class USBManager : MonoBehaviour {
 			return -3;
 		}
 
-		Buffer.BlockCopy(data, 6, outData, 0, outDataSize);
+		Buffer.BlockCopy(data, StaticVars.LINK_LAYER_PAYLOAD_INDEX, outData, 0, outDataSize);
 
 		return 0;
 	}
@@ -331,19 +327,19 @@ public class USBManager : MonoBehaviour {
 				// Adding the Escape characters
 				byte[] txData = new byte[2*data.Length+4]; // start and end characters + escaped checksum
 				int txDataIndex = 0;
-				txData[txDataIndex++] = (byte)commScapeChars.startByte;
+				txData[txDataIndex++] = (byte)commEscapeChars.startByte;
 
 				int checksum = 0;
 				for(int i = 0; i < data.Length; i++) {
-					if (data[i] == (byte)commScapeChars.startByte ||
-					    data[i] == (byte)commScapeChars.endByte ||
-					    data[i] == (byte)commScapeChars.escByte) {
-						txData[txDataIndex++] = (byte)commScapeChars.escByte; 
-						txData[txDataIndex++] = (byte)data[i];
-						checksum += (int)(data[i]);
+					if (data[i] == (byte)commEscapeChars.startByte ||
+					    data[i] == (byte)commEscapeChars.endByte ||
+					    data[i] == (byte)commEscapeChars.escByte) {
+						txData[txDataIndex++] = (byte)commEscapeChars.escByte; 
+						txData[txDataIndex++] = data[i];
+						checksum += data[i];
 					} else {
-						txData[txDataIndex++] = (byte)data[i];
-						checksum += (int)(data[i]);
+						txData[txDataIndex++] = data[i];
+						checksum += data[i];
 					}
 				}
 
@@ -351,37 +347,37 @@ public class USBManager : MonoBehaviour {
 					checksum = 0;
 				}
 
-				if ((byte)(checksum & 0xFF) == (byte)commScapeChars.startByte ||
-				    (byte)(checksum & 0xFF) == (byte)commScapeChars.endByte ||
-				    (byte)(checksum & 0xFF) == (byte)commScapeChars.escByte) {
-					txData[txDataIndex++] = (byte)commScapeChars.escByte;
+				if ((byte)(checksum & 0xFF) == (byte)commEscapeChars.startByte ||
+				    (byte)(checksum & 0xFF) == (byte)commEscapeChars.endByte ||
+				    (byte)(checksum & 0xFF) == (byte)commEscapeChars.escByte) {
+					txData[txDataIndex++] = (byte)commEscapeChars.escByte;
 				}
 				txData[txDataIndex++] = (byte)(checksum & 0xFF); 
 
-				txData[txDataIndex++] = (byte)commScapeChars.endByte;
+				txData[txDataIndex++] = (byte)commEscapeChars.endByte;
 
 				// Create protocol (64 bytes for USB)
-				byte[] usbData = new byte[64];
-				int usbDataIndex = 0;
-				for (int i = 0; i < txDataIndex; i+=57) {
-					byte chunkSize = (byte)Math.Min(57,txDataIndex - i);
+				byte[] usbData = new byte[StaticVars.USB_DATA_BUFFER_SIZE];
+				int fragmentChecksum = 0;
+				for (int i = 0; i < txDataIndex; i+=StaticVars.LINK_LAYER_MAX_PAYLOAD_SIZE) {
+					byte chunkSize = (byte)Math.Min(StaticVars.LINK_LAYER_MAX_PAYLOAD_SIZE,txDataIndex - i);
 					usbData[0] = data[0]; // sequence number
 					if (i == 0) {
-						for (int j = 0; j < 4; j++) {
-							usbData[1+j] = (byte)((int)(txDataIndex) >> (j*8));
+						for (int j = 0; j < StaticVars.LINK_LAYER_MESSAGE_SIZE_BYTES; j++) {
+							usbData[StaticVars.LINK_LAYER_MESSAGE_SIZE_INDEX+j] = (byte)(txDataIndex >> (j*8));
 						}
 					}
-					usbData[5] = chunkSize;
+					usbData[StaticVars.LINK_LAYER_FRAGMENT_SIZE_INDEX] = chunkSize;
 
-					Buffer.BlockCopy(txData, i, usbData, 6, chunkSize);
+					Buffer.BlockCopy(txData, i, usbData, StaticVars.LINK_LAYER_PAYLOAD_INDEX, chunkSize);
 
-					usbDataIndex = 0;
-					for (int j = 0; j < (chunkSize + 6); j++) {
-						usbDataIndex += usbData[j];
+					fragmentChecksum = 0;
+					for (int j = 0; j < (chunkSize + StaticVars.LINK_LAYER_HEADER_LENGTH); j++) {
+						fragmentChecksum += usbData[j];
 					}
-					usbData[chunkSize+6] = (byte)usbDataIndex;
+					usbData[chunkSize+StaticVars.LINK_LAYER_HEADER_LENGTH] = (byte)fragmentChecksum;
 					
-					USBPort.Write(usbData, 0, 64);
+					USBPort.Write(usbData, 0, StaticVars.USB_DATA_BUFFER_SIZE);
 
 					Array.Clear(usbData, 0, usbData.Length);
 				}
