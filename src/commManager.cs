@@ -193,57 +193,58 @@ public class CommManager : MonoBehaviour
             return;
         }
 
-        // The first byte is the command code. Only cases 39 and 99 read the payload after it.
-        switch (data[0])
+        // The first byte is the command code. Only the free flash and read file replies read the
+        // payload after it.
+        switch ((StaticVars._systemCommands)data[0])
         {
-            case 33:
-            case 34:
+            case StaticVars._systemCommands.CMD_MCU_RESPONSE_UPDATER_READY:
+            case StaticVars._systemCommands.CMD_MCU_RESPONSE_RECEIVED_SUCCESS:
                 {
                     FWBinaryManager.receivedAck = true;
                 }
                 break;
 
-            case 35:
+            case StaticVars._systemCommands.CMD_MCU_RESPONSE_FIRMWARE_UPDATE_ERROR:
                 {
                     Debug.Log("CMD GC FIRMWARE UPDATE ERROR");
                     FWBinaryManager.receivedNak = true;
                 }
                 break;
 
-            case 36:
-            case 37:
-            case 40:
-            case 105:
+            case StaticVars._systemCommands.CMD_MCU_RESPONSE_NEW_FILE_REQUEST_READY:
+            case StaticVars._systemCommands.CMD_MCU_RESPONSE_NEW_FILE_PAYLOAD_SUCCESS:
+            case StaticVars._systemCommands.CMD_MCU_RESPONSE_DELETE_FILES_SUCCESS:
+            case StaticVars._systemCommands.CMD_ESP32_RESPONSE_FACTORY_FS_UPDATE_SUCCESS:
                 {
                     SamplesManager.receivedAck = true;
                 }
                 break;
 
-            case 38:
-            case 41:
-            case 106:
+            case StaticVars._systemCommands.CMD_MCU_RESPONSE_NEW_FILE_ERROR:
+            case StaticVars._systemCommands.CMD_MCU_RESPONSE_DELETE_FILES_ERROR:
+            case StaticVars._systemCommands.CMD_ESP32_RESPONSE_FACTORY_FS_UPDATE_ERROR:
                 {
                     Debug.Log("CMD_MCU_RESPONSE_NEW_FILE_ERROR");
                     SamplesManager.receivedNak = true;
                 }
                 break;
 
-            case 93:
-            case 94:
-            case 96:
+            case StaticVars._systemCommands.CMD_ESP32_RESPONSE_NEW_PRESET_FILE_REQUEST_READY:
+            case StaticVars._systemCommands.CMD_ESP32_RESPONSE_NEW_PRESET_FILE_PAYLOAD_SUCCESS:
+            case StaticVars._systemCommands.CMD_ESP32_RESPONSE_ERASE_PRESET_FILES_SUCCESS:
                 {
                     PresetsManager.receivedAck = true;
                 }
                 break;
 
-            case 95:
-            case 97:
+            case StaticVars._systemCommands.CMD_ESP32_RESPONSE_NEW_PRESET_FILE_ERROR:
+            case StaticVars._systemCommands.CMD_ESP32_RESPONSE_ERASE_PRESET_FILES_ERROR:
                 {
                     PresetsManager.receivedNak = true;
                 }
                 break;
 
-            case 39:
+            case StaticVars._systemCommands.CMD_MCU_RESPONSE_SAVE_NEW_FILE_SUCCESS:
                 {
                     // Bytes 1 to 4 form a big-endian byte count: 00 01 00 00 gives 65536, which is
                     // logged as 64 kB.
@@ -254,7 +255,7 @@ public class CommManager : MonoBehaviour
                 }
                 break;
 
-            case 42:
+            case StaticVars._systemCommands.CMD_MCU_RESPONSE_RECEIVED_UNKNOWN_CMD:
                 {
                     Debug.Log("CMD_MCU_RESPONSE_RECEIVED_UNKNOWN_CMD");
                     // An unknown-command reply doesn't say which transfer it belongs to, so the
@@ -272,7 +273,7 @@ public class CommManager : MonoBehaviour
                 }
                 break;
 
-            case 99:
+            case StaticVars._systemCommands.CMD_ESP32_RESPONSE_READ_FILE_SUCCESS:
                 {
                     //size - 1 to exclude the cmd byte
                     byte[] tmpData = data.GetRange(1, size - 1).ToArray();
@@ -289,7 +290,7 @@ public class CommManager : MonoBehaviour
                 }
                 break;
 
-            case 100:
+            case StaticVars._systemCommands.CMD_ESP32_RESPONSE_READ_FILE_ERROR:
                 {
                     Debug.Log("CMD_ESP32_RESPONSE_READ_FILE_ERROR");
                     PresetsManager.receivedNak = true;
