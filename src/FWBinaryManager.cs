@@ -258,19 +258,19 @@ public class FWBinaryManager : MonoBehaviour
         firmwareEsp32UpgradeMode = false;
         firmwareSatelliteUpgradeMode = false;
 
-        if(localFirmwareProduct.StartsWith("constellation_esp32"))
+        if(localFirmwareProduct.StartsWith(StaticVars.ESP32_FILE_NAME))
         {
             Debug.Log("Set ESP32 update mode");
             firmwareEsp32UpgradeMode = true;
             return true;
         }else
-        if(localFirmwareProduct.StartsWith("constellation_mcu"))
+        if(localFirmwareProduct.StartsWith(StaticVars.MCU_FILE_NAME))
         {
             Debug.Log("Set MCU update mode");
             firmwareMcuUpgradeMode = true;
             return true;
         }else
-        if(localFirmwareProduct.StartsWith("constellation_sat"))
+        if(localFirmwareProduct.StartsWith(StaticVars.SATELLITE_FILE_NAME))
         {
             Debug.Log("Set Satellite update mode");
             firmwareSatelliteUpgradeMode = true;
@@ -282,31 +282,31 @@ public class FWBinaryManager : MonoBehaviour
 
     byte getUpdatedRequestCommand(){
         if(firmwareEsp32UpgradeMode){
-            return 0x15;
+            return (byte)StaticVars._systemCommands.CMD_APP_CMD_REQUEST_UPDATE_ESP32;
         }else if(firmwareMcuUpgradeMode){
-            return 0x18;
+            return (byte)StaticVars._systemCommands.CMD_APP_REQUEST_UPDATE_MCU;
         }else{
-            return 0x12;
+            return (byte)StaticVars._systemCommands.CMD_APP_REQUEST_UPDATE_SATELLITE;
         }
     }
 
     byte getFirmwareCommandToUpdate(){
         if(firmwareEsp32UpgradeMode){
-            return 0x16;
+            return (byte)StaticVars._systemCommands.CMD_APP_ESP32_FIRMWARE_PAYLOAD;
         }else if(firmwareMcuUpgradeMode){
-            return 0x19;
+            return (byte)StaticVars._systemCommands.CMD_APP_MCU_FIRMWARE_PAYLOAD;
         }else{
-            return 0x13;
+            return (byte)StaticVars._systemCommands.CMD_APP_SATELLITE_FIRMWARE_PAYLOAD;
         }
     }
 
     byte getFinishedFWUpdateCommand(){
         if(firmwareEsp32UpgradeMode){
-            return 0x17;
+            return (byte)StaticVars._systemCommands.CMD_APP_ESP32_FIRMWARE_RESET;
         }else if(firmwareMcuUpgradeMode){
-            return 0x1A;
+            return (byte)StaticVars._systemCommands.CMD_APP_MCU_FIRMWARE_RESET;
         }else{
-            return 0x14;
+            return (byte)StaticVars._systemCommands.CMD_APP_SATELLITE_FIRMWARE_RESET;
         }
     }
 
@@ -340,9 +340,9 @@ public class FWBinaryManager : MonoBehaviour
     }
 
     private void SendFullFWPacket(){
-        byte[] messageToUpdate = new byte[60];
+        byte[] messageToUpdate = new byte[StaticVars.DATA_BUFFER_SIZE];
         messageToUpdate[0] = getFirmwareCommandToUpdate();
-        for (int i = 1; i < 60; i++)
+        for (int i = 1; i < StaticVars.DATA_BUFFER_SIZE; i++)
         {
             byte data = firmwareBinary.ReadByte();
             messageToUpdate[i] = data;
@@ -374,7 +374,7 @@ public class FWBinaryManager : MonoBehaviour
         if(firmwareBinaryReadPtr == 0){
             firmwareBinaryRemainingBytes = (int)firmwareBinary.BaseStream.Length;
         }
-        if (firmwareBinaryRemainingBytes >= 59)
+        if (firmwareBinaryRemainingBytes >= StaticVars.FW_DATA_BUFFER_SIZE)
         {
             SendFullFWPacket();
         }

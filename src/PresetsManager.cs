@@ -31,8 +31,8 @@ public class PresetsManager : MonoBehaviour
         gotErrors                   // if we got an time_out or if we got a NAK from the embedded
     };
 
-    private const int SIZE_OF_PAYLOAD = 60;
-    private const int SAMPLE_BYTES_PER_PACKET = 59;
+    private const int SIZE_OF_PAYLOAD = StaticVars.DATA_BUFFER_SIZE;
+    private const int PRESET_BYTES_PER_PACKET = StaticVars.PRESET_DATA_BUFFER_SIZE;
 
     public static int numberFilesToSend = 0;        // Total number of files
     private FileStream fileToSend;                  // pointer of the file to send
@@ -547,7 +547,7 @@ public class PresetsManager : MonoBehaviour
     {
         byte[] sampleDataTx = new byte[SIZE_OF_PAYLOAD];
         // header - 1 byte
-        sampleDataTx[0] = 0x5B;
+        sampleDataTx[0] = (byte)StaticVars._systemCommands.CMD_APP_NEW_PRESET_FILE_PAYLOAD;
         // write payload
         for (int pos = 1; pos < SIZE_OF_PAYLOAD; pos++)
         {
@@ -567,7 +567,7 @@ public class PresetsManager : MonoBehaviour
         int sizeOfLastPacket = presetFileRemainingBytes + 0x01;
         byte[] sampleDataTx = new byte[sizeOfLastPacket];
         // header - 1 byte
-        sampleDataTx[0] = 0x5B;
+        sampleDataTx[0] = (byte)StaticVars._systemCommands.CMD_APP_NEW_PRESET_FILE_PAYLOAD;
         // write payload
         for (int pos = 1; pos < sizeOfLastPacket; pos++)
         {
@@ -589,7 +589,7 @@ public class PresetsManager : MonoBehaviour
             presetFileRemainingBytes = (int)fileToSend.Length;
         }
 
-        if (presetFileRemainingBytes >= SAMPLE_BYTES_PER_PACKET)
+        if (presetFileRemainingBytes >= PRESET_BYTES_PER_PACKET)
         {
             SendFullPacket();
         }
@@ -605,7 +605,7 @@ public class PresetsManager : MonoBehaviour
         string[] tmpPathArr = fileToSend.Name.Split(new string[] { "/", "\\" }, StringSplitOptions.None);
         byte[] tmpNameInBytes = Encoding.ASCII.GetBytes(tmpPathArr[tmpPathArr.Length - 1]);
         byte[] dataTx = new byte[64]; 
-        dataTx[0] = 0x5A;
+        dataTx[0] = (byte)StaticVars._systemCommands.CMD_APP_REQUEST_NEW_PRESET_FILE;
         dataTx[1] = (byte)((fileSize >> 24) & 0xFF);
         dataTx[2] = (byte)((fileSize >> 16) & 0xFF);
         dataTx[3] = (byte)((fileSize >> 8) & 0xFF);
@@ -630,7 +630,7 @@ public class PresetsManager : MonoBehaviour
     private void sendPresetEraseRequestCommand()
     {
         byte[] dataTx = new byte[64];
-        dataTx[0] = 0x5C;
+        dataTx[0] = (byte)StaticVars._systemCommands.CMD_APP_ERASE_PRESET_FILES;
         dataTx[1] = (byte)fileSystemPartition;       //fileSystemPartition        
         USBManager.Instance.sendDataToHardware(dataTx);
     }
@@ -651,7 +651,7 @@ public class PresetsManager : MonoBehaviour
         fileSystemPartition = 1;      // 0 = all, 1 = user, 2 = factory
         
         byte[] dataTx = new byte[64];
-        dataTx[0] = 0x62;
+        dataTx[0] = (byte)StaticVars._systemCommands.CMD_APP_REQUEST_READ_FILE;
         dataTx[1] = (byte)fileSystemPartition;       //fileSystemPartition        
 
         for (int iii = 0; iii < (64 - 2); iii++)

@@ -473,10 +473,10 @@ public class SamplesManager : MonoBehaviour
     /// </summary>
     private void SendFullPacket(bool isFactoryFs)
     {
-        byte[] packetBuffer = new byte[60];
-        packetBuffer[0] = isFactoryFs ? (byte)104 : (byte)28;
+        byte[] packetBuffer = new byte[StaticVars.DATA_BUFFER_SIZE];
+        packetBuffer[0] = (byte)(isFactoryFs ? StaticVars._systemCommands.CMD_APP_FACTORY_FS_UPDATE_PAYLOAD : StaticVars._systemCommands.CMD_APP_NEW_FILE_PAYLOAD);
 
-        for (int i = 1; i < 60; i++)
+        for (int i = 1; i < StaticVars.DATA_BUFFER_SIZE; i++)
         {
             packetBuffer[i] = (byte)fileToSend.ReadByte();
             sampleFileBytesRead++;
@@ -495,7 +495,7 @@ public class SamplesManager : MonoBehaviour
         int packetSize;
         packetSize = (sampleFileRemainingBytes + 1);
         byte[] packetBuffer = new byte[packetSize];
-        packetBuffer[0] = isFactoryFs ? (byte)104 : (byte)28;
+        packetBuffer[0] = (byte)(isFactoryFs ? StaticVars._systemCommands.CMD_APP_FACTORY_FS_UPDATE_PAYLOAD : StaticVars._systemCommands.CMD_APP_NEW_FILE_PAYLOAD);
 
         for (int i = 1; i < packetSize; i++)
         {
@@ -520,7 +520,7 @@ public class SamplesManager : MonoBehaviour
             // first byte has been read.
             sampleFileRemainingBytes = (int)fileToSend.Length;
         }
-        if (sampleFileRemainingBytes >= 59)
+        if (sampleFileRemainingBytes >= StaticVars.SAMPLE_DATA_BUFFER_SIZE)
         {
             SendFullPacket(fileIsFactoryFs);
         }
@@ -543,7 +543,7 @@ public class SamplesManager : MonoBehaviour
         byte[] fileNameBuffer = System.Text.Encoding.ASCII.GetBytes(fileName[fileName.Length - 1]);
 
         byte[] packetBuffer = new byte[64];
-        packetBuffer[0] = isFactoryFs ? (byte)103 : (byte)27;
+        packetBuffer[0] = (byte)(isFactoryFs ? StaticVars._systemCommands.CMD_APP_FACTORY_FS_UPDATE_REQUEST : StaticVars._systemCommands.CMD_APP_REQUEST_NEW_FILE);
         packetBuffer[1] = (byte)((fileSize >> 24) & 0xFF);
         packetBuffer[2] = (byte)((fileSize >> 16) & 0xFF);
         packetBuffer[3] = (byte)((fileSize >> 8) & 0xFF);
@@ -568,7 +568,7 @@ public class SamplesManager : MonoBehaviour
     {
         byte[] packetBuffer = new byte[64];
         // Only the command byte is set; the other 63 bytes stay zero.
-        packetBuffer[0] = 29;  
+        packetBuffer[0] = (byte)StaticVars._systemCommands.CMD_APP_DELETE_FS_FILES;
         USBManager.Instance.sendDataToHardware(packetBuffer);
     }
 
