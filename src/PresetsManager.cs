@@ -11,8 +11,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using static SamplesPanel;
-using System.Runtime.CompilerServices;
 
 public class PresetsManager : MonoBehaviour
 {
@@ -63,7 +61,7 @@ public class PresetsManager : MonoBehaviour
     private static PresetsManager _instance = null;
     private void Awake()
     {
-        persistentDataPath = Path.GetDirectoryName(UnityEngine.Application.dataPath);
+        persistentDataPath = Path.GetDirectoryName(Application.dataPath);
 
         if (_instance == null)
         {
@@ -110,7 +108,7 @@ public class PresetsManager : MonoBehaviour
 
     private void presetsFilesRead(CancellationToken token)
     {
-        bool endOfProcess = true;
+        bool threadAlive = true;
         int startTimeMs = 0;
         int deltaTimeMs = 0;
         int genericTimeout = 500;
@@ -118,7 +116,7 @@ public class PresetsManager : MonoBehaviour
 
         fileUploadState = FileUploadState.initUploadProccess;
 
-        while (endOfProcess)
+        while (threadAlive)
         {
             if (token.IsCancellationRequested)
             {
@@ -134,7 +132,7 @@ public class PresetsManager : MonoBehaviour
                     {
                         USBManager.Instance.flushFIFOs();
                     }
-                    endOfProcess = false;
+                    threadAlive = false;
                     break;
 
                 case FileUploadState.initUploadProccess:
@@ -230,8 +228,7 @@ public class PresetsManager : MonoBehaviour
             {
                 try
                 {
-                    int status = USBManager.Instance.receiveUSBData();
-                    if (status == -1)
+                    if (USBManager.Instance.receiveUSBData() == -1)
                     {
                         fileUploadState = FileUploadState.idle;
                         PresetsPanel.statusText = "USB connection error!";
@@ -255,7 +252,7 @@ public class PresetsManager : MonoBehaviour
 
     private void presetsFilesErase(CancellationToken token)
     {
-        bool endOfProcess = true;
+        bool threadAlive = true;
         int startTimeMs = 0;
         int deltaTimeMs = 0;
         int genericTimeout = 500;
@@ -263,7 +260,7 @@ public class PresetsManager : MonoBehaviour
 
         fileUploadState = FileUploadState.initUploadProccess;
 
-        while (endOfProcess)
+        while (threadAlive)
         {
             if (token.IsCancellationRequested)
             {
@@ -279,7 +276,7 @@ public class PresetsManager : MonoBehaviour
                     {
                         USBManager.Instance.flushFIFOs();
                     }
-                    endOfProcess = false;
+                    threadAlive = false;
                     break;
 
                 case FileUploadState.initUploadProccess:
@@ -325,8 +322,7 @@ public class PresetsManager : MonoBehaviour
             {
                 try
                 {
-                    int status = USBManager.Instance.receiveUSBData();
-                    if (status == -1)
+                    if (USBManager.Instance.receiveUSBData() == -1)
                     {
                         fileUploadState = FileUploadState.idle;
                         PresetsPanel.statusText = "USB connection error!";
@@ -350,7 +346,7 @@ public class PresetsManager : MonoBehaviour
 
     private void presetsFilesUpload(CancellationToken token)
     {
-        bool endOfProcess = true;
+        bool threadAlive = true;
         int indexFileToSend = 0;
         int startTimeMs = 0;
         int deltaTimeMs = 0;
@@ -360,7 +356,7 @@ public class PresetsManager : MonoBehaviour
 
         fileUploadState = FileUploadState.initUploadProccess;
 
-        while (endOfProcess)
+        while (threadAlive)
         {
             if (token.IsCancellationRequested)
             {
@@ -382,7 +378,7 @@ public class PresetsManager : MonoBehaviour
                         {
                             USBManager.Instance.flushFIFOs();
                         }
-                        endOfProcess = false;
+                        threadAlive = false;
                         break;
                     }
 
@@ -494,8 +490,7 @@ public class PresetsManager : MonoBehaviour
             {
                 try
                 {
-                    int status = USBManager.Instance.receiveUSBData();
-                    if (status == -1)
+                    if (USBManager.Instance.receiveUSBData() == -1)
                     {
                         fileUploadState = FileUploadState.idle;
                         PresetsPanel.statusText = "USB connection error!";
@@ -545,41 +540,37 @@ public class PresetsManager : MonoBehaviour
 
     private void SendFullPacket()
     {
-        byte[] sampleDataTx = new byte[SIZE_OF_PAYLOAD];
+        byte[] presetDataTx = new byte[SIZE_OF_PAYLOAD];
         // header - 1 byte
-        sampleDataTx[0] = (byte)StaticVars._systemCommands.CMD_APP_NEW_PRESET_FILE_PAYLOAD;
+        presetDataTx[0] = (byte)StaticVars._systemCommands.CMD_APP_NEW_PRESET_FILE_PAYLOAD;
         // write payload
         for (int pos = 1; pos < SIZE_OF_PAYLOAD; pos++)
         {
-            sampleDataTx[pos] = (byte)fileToSend.ReadByte();
+            presetDataTx[pos] = (byte)fileToSend.ReadByte();
             presetFileBytesRead++;
             presetFileRemainingBytes--;
         }
         
         // send usb packet
-        {
-            USBManager.Instance.sendDataToHardware(sampleDataTx);
-        }
+        USBManager.Instance.sendDataToHardware(presetDataTx);
     }
 
     private void SendRemainingPacket()
     {
         int sizeOfLastPacket = presetFileRemainingBytes + 0x01;
-        byte[] sampleDataTx = new byte[sizeOfLastPacket];
+        byte[] presetDataTx = new byte[sizeOfLastPacket];
         // header - 1 byte
-        sampleDataTx[0] = (byte)StaticVars._systemCommands.CMD_APP_NEW_PRESET_FILE_PAYLOAD;
+        presetDataTx[0] = (byte)StaticVars._systemCommands.CMD_APP_NEW_PRESET_FILE_PAYLOAD;
         // write payload
         for (int pos = 1; pos < sizeOfLastPacket; pos++)
         {
-            sampleDataTx[pos] = (byte)fileToSend.ReadByte();
+            presetDataTx[pos] = (byte)fileToSend.ReadByte();
             presetFileBytesRead++;
         }
         presetFileRemainingBytes = 0;
 
         // send usb packet
-        {
-            USBManager.Instance.sendDataToHardware(sampleDataTx);
-        }
+        USBManager.Instance.sendDataToHardware(presetDataTx);
     }
 
     private void sendPresetFile()
@@ -611,20 +602,18 @@ public class PresetsManager : MonoBehaviour
         dataTx[3] = (byte)((fileSize >> 8) & 0xFF);
         dataTx[4] = (byte)(fileSize & 0xFF);
         dataTx[5] = (byte)fileSystemPartition;       //fileSystemPartition
-        for (int iii = 0; iii < (64 - 6); iii++)
+        for (int i = 0; i < (64 - 6); i++)
         {
-            if (iii < tmpNameInBytes.Length)
+            if (i < tmpNameInBytes.Length)
             {
-                dataTx[iii + 6] = tmpNameInBytes[iii];
+                dataTx[i + 6] = tmpNameInBytes[i];
             }
             else
             {
-                dataTx[iii + 6] = 0x00;
+                dataTx[i + 6] = 0x00;
             }
         }
-        {
-            USBManager.Instance.sendDataToHardware(dataTx);
-        }
+        USBManager.Instance.sendDataToHardware(dataTx);
     }
 
     private void sendPresetEraseRequestCommand()
@@ -654,15 +643,15 @@ public class PresetsManager : MonoBehaviour
         dataTx[0] = (byte)StaticVars._systemCommands.CMD_APP_REQUEST_READ_FILE;
         dataTx[1] = (byte)fileSystemPartition;       //fileSystemPartition        
 
-        for (int iii = 0; iii < (64 - 2); iii++)
+        for (int i = 0; i < (64 - 2); i++)
         {
-            if (iii < tmpNameInBytes.Length)
+            if (i < tmpNameInBytes.Length)
             {
-                dataTx[iii + 2] = tmpNameInBytes[iii];
+                dataTx[i + 2] = tmpNameInBytes[i];
             }
             else
             {
-                dataTx[iii + 2] = 0x00;
+                dataTx[i + 2] = 0x00;
             }
         }
 
