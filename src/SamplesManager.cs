@@ -115,15 +115,13 @@ public class SamplesManager : MonoBehaviour
             // same request.
             SamplesPanel.Instance.filesUploadRequest = false;
             fileUploadState = FileUploadState.initUploadProccess;
-            Thread fileUploadThread = new Thread(() => sampleFilesUpload(cancellationTokenSource.Token));
-            fileUploadThread.Start();
+            new Thread(() => sampleFilesUpload(cancellationTokenSource.Token)).Start();
         }
         else if (SamplesPanel.Instance.eraseSamplesRequest && fileUploadState == FileUploadState.idle)
         {
             SamplesPanel.Instance.eraseSamplesRequest = false;
             fileUploadState = FileUploadState.initUploadProccess;
-            Thread fileUploadThread = new Thread(() => eraseSamples(cancellationTokenSource.Token));
-            fileUploadThread.Start();
+            new Thread(() => eraseSamples(cancellationTokenSource.Token)).Start();
         }
 
     }
@@ -137,8 +135,8 @@ public class SamplesManager : MonoBehaviour
     private void eraseSamples(CancellationToken token)
     {
         bool threadAlive = true; 
-        int time1 = 0;
-        int time2 = 0;
+        int startTimeMs = 0;
+        int deltaTimeMs = 0;
         int timeout = 500;
         byte attempt = 0;
 
@@ -176,21 +174,21 @@ public class SamplesManager : MonoBehaviour
 
                         USBManager.Instance.flushFIFOs();
                         sendEraseSamplesRequestCommand();
-                        // time1 holds the send time in TickCount milliseconds, and time2 the
-                        // elapsed time since then; time2 is reset so the new wait starts from
-                        // zero.
-                        time1 = Environment.TickCount;
-                        time2 = 0;
+                        // startTimeMs holds the send time in TickCount milliseconds, and
+                        // deltaTimeMs the elapsed time since then; deltaTimeMs is reset so the new
+                        // wait starts from zero.
+                        startTimeMs = Environment.TickCount;
+                        deltaTimeMs = 0;
                         fileUploadState = FileUploadState.waitingForAck_1;
                         break;
                     }
                 case FileUploadState.waitingForAck_1:
                     {
-                        // time2 is compared before it is refreshed, so a timeout is acted on one
-                        // pass after it has elapsed.
-                        if (time2 < timeout)
+                        // deltaTimeMs is compared before it is refreshed, so a timeout is acted on
+                        // one pass after it has elapsed.
+                        if (deltaTimeMs < timeout)
                         {
-                            time2 = Environment.TickCount - time1;
+                            deltaTimeMs = Environment.TickCount - startTimeMs;
                             if (getAckState())
                             {
                                 SamplesPanel.statusText = "Samples erased successfully!";
@@ -265,8 +263,8 @@ public class SamplesManager : MonoBehaviour
     {
         bool threadAlive = true;
         int indexFileToSend = 0;
-        int time1 = 0;
-        int time2 = 0;
+        int startTimeMs = 0;
+        int deltaTimeMs = 0;
         int timeout = 1000;
         // attempt is reset when a request is acked, so request timeouts count for each file alone.
         byte attempt = 0;
@@ -315,8 +313,8 @@ public class SamplesManager : MonoBehaviour
 
                                 USBManager.Instance.flushFIFOs();
                                 sendFileRequestCommand(fileIsFactoryFs);
-                                time1 = Environment.TickCount;
-                                time2 = 0;
+                                startTimeMs = Environment.TickCount;
+                                deltaTimeMs = 0;
                                 fileUploadState = FileUploadState.waitingForAck_1;
                             }
                             else
@@ -337,9 +335,9 @@ public class SamplesManager : MonoBehaviour
                         // Same retry rule as erasing, but with a 1000 ms wait; a timeout goes back
                         // to initUploadProccess, which opens the same index again and resends its
                         // request.
-                        if (time2 < timeout) 
+                        if (deltaTimeMs < timeout) 
                         {
-                            time2 = Environment.TickCount - time1;
+                            deltaTimeMs = Environment.TickCount - startTimeMs;
                             if (getAckState())
                             {
                                 fileUploadState = FileUploadState.sendFile;
@@ -361,8 +359,8 @@ public class SamplesManager : MonoBehaviour
                     {
                         // Sends one packet and restarts the timer for its ack.
                         sendSampleFile();
-                        time1 = Environment.TickCount;
-                        time2 = 0;
+                        startTimeMs = Environment.TickCount;
+                        deltaTimeMs = 0;
                         fileUploadState = FileUploadState.waitingForAck_2;
                         break;
                     }
@@ -370,13 +368,13 @@ public class SamplesManager : MonoBehaviour
                     {
                         // A data packet gets no retry: a nak, or more than 1000 ms without an ack,
                         // ends the batch.
-                        time2 = Environment.TickCount - time1;
+                        deltaTimeMs = Environment.TickCount - startTimeMs;
                         
                         if (getAckState())
                         {
                             // Example: a 130-byte file has 71 bytes left after its first 59-byte
                             // packet, so (130-71)/130*100 is about 45.4 and the text shows 45%.
-                            percentage = fileSize == 0 ? 100 : ((float)(fileSize - sampleFileRemainingBytes) / (float)fileSize) * 100;
+                            percentage = fileSize == 0 ? 100 : ((float)(fileSize - sampleFileRemainingBytes) / fileSize) * 100;
                             SamplesPanel.statusText = "Please wait while file is uploaded... " + percentage.ToString("0") + "%";
 
                             if (sampleFileRemainingBytes > 0)
@@ -392,7 +390,7 @@ public class SamplesManager : MonoBehaviour
                                 fileUploadState = FileUploadState.initUploadProccess;
                             }
                         }
-                        else if (getNakState() || time2 > timeout) 
+                        else if (getNakState() || deltaTimeMs > timeout) 
                         {                            
                             fileUploadState = FileUploadState.gotErrors;
                             
@@ -445,7 +443,7 @@ public class SamplesManager : MonoBehaviour
                 Debug.Log("File: " + filePath);
                 // EndsWith with a single string argument is case-sensitive, so a name ending in
                 // .BIN is not treated as a .bin file.
-                fileIsFactoryFs = filePath.EndsWith(".bin") ? true : false;
+                fileIsFactoryFs = filePath.EndsWith(".bin");
                 fileToSend?.Close();
                 fileToSend = File.OpenRead(filePath);
                 if (fileToSend == null)
@@ -492,8 +490,7 @@ public class SamplesManager : MonoBehaviour
     /// </summary>
     private void SendRemainingPacket(bool isFactoryFs)
     {
-        int packetSize;
-        packetSize = (sampleFileRemainingBytes + 1);
+        int packetSize = sampleFileRemainingBytes + 1;
         byte[] packetBuffer = new byte[packetSize];
         packetBuffer[0] = (byte)(isFactoryFs ? StaticVars._systemCommands.CMD_APP_FACTORY_FS_UPDATE_PAYLOAD : StaticVars._systemCommands.CMD_APP_NEW_FILE_PAYLOAD);
 
