@@ -72,10 +72,9 @@ public class FWBinaryManager : MonoBehaviour
         if (FWUpdaterPanel.Instance.firmwareUpdateRequest && updateState == UpdateState.idle)
         {
             // Create a new thread
-           FWUpdaterPanel.Instance.firmwareUpdateRequest = false;
-           updateState = UpdateState.initUpdateProccess;
-           Thread opsthread = new Thread(() => FWUpdateOverUsbComm(cancellationTokenSource.Token));
-           opsthread.Start();
+            FWUpdaterPanel.Instance.firmwareUpdateRequest = false;
+            updateState = UpdateState.initUpdateProccess;
+            new Thread(() => FWUpdateOverUsbComm(cancellationTokenSource.Token)).Start();
         }
     }
 
@@ -83,8 +82,8 @@ public class FWBinaryManager : MonoBehaviour
     {
         bool keepLooping = true;
 
-        long msElapsedTimeout_1 = 0;
-        long msElapsedTimeout_2 = 0;
+        long startTimeMs = 0;
+        long deltaTimeMs = 0;
         int msTimeoutValue = 500; // 500ms timeout while waiting for ACK
         byte nrOfReTries = 0;
 
@@ -135,8 +134,8 @@ public class FWBinaryManager : MonoBehaviour
 
                         Instance.sendRequestCommand();                
 
-                        msElapsedTimeout_1 = System.Environment.TickCount;
-                        msElapsedTimeout_2 = 0;
+                        startTimeMs = System.Environment.TickCount;
+                        deltaTimeMs = 0;
 
                         updateState = UpdateState.waitingForAck_1;
                     }else{
@@ -148,9 +147,9 @@ public class FWBinaryManager : MonoBehaviour
                 break;
                 case UpdateState.waitingForAck_1:
                     // Serial port resume communication from here
-                    if (msElapsedTimeout_2 < msTimeoutValue)
+                    if (deltaTimeMs < msTimeoutValue)
                     {
-                        msElapsedTimeout_2 = System.Environment.TickCount - msElapsedTimeout_1;
+                        deltaTimeMs = System.Environment.TickCount - startTimeMs;
 
                         if (Instance.getAckState() == true) {
                             // We are connected => Start firmware update process!
@@ -170,18 +169,18 @@ public class FWBinaryManager : MonoBehaviour
                 case UpdateState.sendBinary:
                     Instance.sendFWBinary();
 
-                    msElapsedTimeout_1 = System.Environment.TickCount;
-                    msElapsedTimeout_2 = 0;
+                    startTimeMs = System.Environment.TickCount;
+                    deltaTimeMs = 0;
 
                     updateState = UpdateState.waitingForAck_2;
 
                 break;
                 case UpdateState.waitingForAck_2:
-                    msElapsedTimeout_2 = System.Environment.TickCount - msElapsedTimeout_1;
+                    deltaTimeMs = System.Environment.TickCount - startTimeMs;
 
                     if(Instance.getAckState() == true)
                     {
-                        percentage = (((float)Instance.firmwareBinarySize - (float)Instance.firmwareBinaryRemainingBytes)/(float)Instance.firmwareBinarySize)*100;
+                        percentage = ((float)(Instance.firmwareBinarySize - Instance.firmwareBinaryRemainingBytes)/Instance.firmwareBinarySize)*100;
                         
                         FWUpdaterPanel.statusText = "Please wait while firmware is upgraded... " + percentage.ToString("0") + "%";
 
@@ -190,7 +189,7 @@ public class FWBinaryManager : MonoBehaviour
                         }else{
                             updateState = UpdateState.finishedFWUpdate;
                         }
-                    }else if( (Instance.getNakState() == true) || (msElapsedTimeout_2 > msTimeoutValue) )
+                    }else if( (Instance.getNakState() == true) || (deltaTimeMs > msTimeoutValue) )
                     {
                         // We didn't get an Acknowledge, report error and return
                         updateState = UpdateState.gotErrors;
@@ -202,18 +201,18 @@ public class FWBinaryManager : MonoBehaviour
                     Instance.sendResetCmd();
 
                     // Start the timeout counter
-                    msElapsedTimeout_1 = System.Environment.TickCount;
-                    msElapsedTimeout_2 = 0;
+                    startTimeMs = System.Environment.TickCount;
+                    deltaTimeMs = 0;
 
                     updateState = UpdateState.waitingForAck_3;
                 break;
                 case UpdateState.waitingForAck_3:
-                    msElapsedTimeout_2 = System.Environment.TickCount - msElapsedTimeout_1;
+                    deltaTimeMs = System.Environment.TickCount - startTimeMs;
 
                     if(Instance.getAckState() == true){
                         FWUpdaterPanel.statusText = "Firmware was updated successfully!";
                         updateState = UpdateState.idle;
-                    }else if( (Instance.getNakState() == true) || (msElapsedTimeout_2 > msTimeoutValue) ){
+                    }else if( (Instance.getNakState() == true) || (deltaTimeMs > msTimeoutValue) ){
                         // We didn't get an Acknowledge, report error and return
                         updateState = UpdateState.gotErrors;
                     }
@@ -236,7 +235,7 @@ public class FWBinaryManager : MonoBehaviour
                         Debug.LogError("USB connection error!");
                     }
                 }
-                catch (System.TimeoutException exc)
+                catch (System.TimeoutException)
                 {
                     Debug.Log("System.TimeoutException in serial.ReadLine - " + Time.unscaledTime);
                 }
@@ -322,12 +321,12 @@ public class FWBinaryManager : MonoBehaviour
             
             if(!string.IsNullOrEmpty(firmwarePath)){
                 Debug.Log("openFirmwareBinary() >> firmwarePath: " + firmwarePath);
-                Instance.firmwareBinary = new BinaryReader(File.OpenRead(firmwarePath)); 
-                if (Instance.firmwareBinary == null){ 
+                firmwareBinary = new BinaryReader(File.OpenRead(firmwarePath)); 
+                if (firmwareBinary == null){ 
                     return false;
                 } else {
-                    Instance.firmwareBinaryReadPtr = 0;
-                    Instance.firmwareBinaryRemainingBytes = 0;
+                    firmwareBinaryReadPtr = 0;
+                    firmwareBinaryRemainingBytes = 0;
                     return true; 
                 }
             }
@@ -344,8 +343,7 @@ public class FWBinaryManager : MonoBehaviour
         messageToUpdate[0] = getFirmwareCommandToUpdate();
         for (int i = 1; i < StaticVars.DATA_BUFFER_SIZE; i++)
         {
-            byte data = firmwareBinary.ReadByte();
-            messageToUpdate[i] = data;
+            messageToUpdate[i] = firmwareBinary.ReadByte();
             firmwareBinaryReadPtr++;
             firmwareBinaryRemainingBytes--;
         }
@@ -359,8 +357,7 @@ public class FWBinaryManager : MonoBehaviour
         messageToUpdate[0] = getFirmwareCommandToUpdate();
         for (int i = 1; i < sizeMessageToUpdate; i++)
         {
-            byte data = firmwareBinary.ReadByte();
-            messageToUpdate[i] = data;
+            messageToUpdate[i] = firmwareBinary.ReadByte();
             firmwareBinaryReadPtr++;
         }
 
