@@ -34,7 +34,7 @@ public class FWUpdaterPanel : MonoBehaviour
         }
         else
         {
-            UnityEngine.Object.Destroy(this);
+            Destroy(this);
         }
     }
 
@@ -46,8 +46,8 @@ public class FWUpdaterPanel : MonoBehaviour
 
     public void Initialize()
     {
-        loadFileButton.onClick.AddListener((() => loadFileButtonCallback()));
-        updateButton.onClick.AddListener((() => updateButtonCallback()));
+        loadFileButton.onClick.AddListener(() => loadFileButtonCallback());
+        updateButton.onClick.AddListener(() => updateButtonCallback());
     }
 
     // Use this for initialization

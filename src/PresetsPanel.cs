@@ -121,7 +121,7 @@ public class PresetsPanel : MonoBehaviour
 
     public void selectFilesButtonCallback()
     {
-        string path = string.IsNullOrEmpty(lastPath) ? System.Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) : lastPath;
+        string path = string.IsNullOrEmpty(lastPath) ? Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) : lastPath;
         filesPath = FileBrowser.Instance.OpenFiles("Open files...", path, "", extensions);
 
         if (!string.IsNullOrEmpty(filesPath[0]))
@@ -134,7 +134,7 @@ public class PresetsPanel : MonoBehaviour
 
     public void selectFolderButtonCallback()
     {
-        string path = string.IsNullOrEmpty(lastPath) ? System.Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) : lastPath;
+        string path = string.IsNullOrEmpty(lastPath) ? Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) : lastPath;
         string folder = FileBrowser.Instance.OpenSingleFolder("Open folder...", path);
 
         if (!string.IsNullOrEmpty(folder))
