@@ -32,7 +32,7 @@ public class CommManager : MonoBehaviour
     [HideInInspector] public static byte[] dataToResend;
 
     public static float waitingForHardwareReplyTimeout = 0;
-    public static int siteFiteLoadedProgress = -1; //-1 == undef.
+    public static int siteFileLoadedProgress = -1; //-1 == undef.
 
     public static bool waitingForReplyFromHW = false;
     public static bool mustCheckCommTimeOut = false;
